@@ -33,8 +33,8 @@ namespace Melbetro.RpgMaker.Translator
                 originalGameSource.ReadAllBytes("game.ini", bypassCache: true);
                 // The same data store backs the source, the sink and the translator, so blobs
                 // written by the sink can be read back by hash.
-                var translator = new Translator(dataStore, originalGameSource, outputGameSource, gameSink, sharedSources: true, settings: settings);
-                translator.Run(onlyConfigure: false, cleanOnlyNewCode: true);
+                var translator = new Translator(dataStore, originalGameSource, outputGameSource, gameSink, skipReflexChecks: true, settings: settings);
+                translator.Run(runExportPhase: false, runImportPhase: true);
 
                 // Settings are saved before the output is written, so they are kept even if
                 // writing the files fails.
