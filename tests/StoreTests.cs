@@ -10,14 +10,7 @@ namespace Tests
 public class StoreTests : IDisposable
 {
 	private readonly string temp = Directory.CreateTempSubdirectory("StoreTests").FullName;
-	private readonly string game;
-	
-	public StoreTests()
-	{
-		var dir = new DirectoryInfo(AppContext.BaseDirectory);
-		while (!Directory.Exists(Path.Combine(dir.FullName, "tests", "SampleGame"))) dir = dir.Parent;
-		game = Path.Combine(dir.FullName, "tests", "SampleGame");
-	}
+	private readonly string game = Sample.Game;
 	
 	public void Dispose() => Directory.Delete(temp, true);
 	

@@ -149,3 +149,8 @@ File.binwrite("SampleGame/Game.ini", "[Game]\r\nRTP=Standard\r\nLibrary=System\\
 File.binwrite("SampleGame/Movies/Intro.txt", "Intro movie placeholder.\n")
 d[:Items][1].name = "Élixir ✓"
 File.binwrite("SampleData/Items_renamed.rvdata2", Marshal.dump(d[:Items]))
+# Edge cases of the format, for the reader and writer tests
+h, s = Hash.new(5), "shared"
+h[1] = 2.5
+File.binwrite("SampleData/Values.rvdata2", Marshal.dump([0, 122, 123, -123, -124, 255, 256, -256, -257, 2**30 - 1,
+	2**30, -2**30, -2**30 - 1, -1.0 / 0, 1e-5, "\xff".b, "a".encode("US-ASCII"), "あ".encode("Shift_JIS"), h, :a, :a, s, s]))
