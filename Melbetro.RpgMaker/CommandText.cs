@@ -169,7 +169,7 @@ namespace Melbetro.RpgMaker
 		/// <summary>
 		/// Leading tabs give the indent level; "//" outside a string starts a comment.
 		/// </summary>
-		private static Line Tokenize(string text, int number)
+		internal static Line Tokenize(string text, int number)
 		{
 			var line = new Line { Text = text, Number = number };
 			int i = 0;
@@ -352,12 +352,12 @@ namespace Melbetro.RpgMaker
 		public static void Run(List<string> lines, string filename, ParseFN start)
 		{
 			ParseFN parser = start;
-			foreach (var line in CommandTextReader.TokenizeLines(lines))
+			for (int n = 0; n < lines.Count; n++)
 			{
-				if (line.Tokens.Count == 0) continue;
 				try
 				{
-					parser = parser(line, filename);
+					var line = CommandTextReader.Tokenize(lines[n], n + 1);
+					if (line.Tokens.Count > 0) parser = parser(line, filename);
 				}
 				catch (ParseFailException e)
 				{
