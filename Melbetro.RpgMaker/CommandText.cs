@@ -16,6 +16,9 @@ namespace Melbetro.RpgMaker
 		private int indent;
 		private StringBuilder line;
 
+		/// <summary>
+		/// Commands are written from their raw values, so the binding map is not needed here.
+		/// </summary>
 		public CommandTextWriter(RubyObjectBindingMap objectBindingMap)
 		{
 		}
@@ -156,6 +159,9 @@ namespace Melbetro.RpgMaker
 			public override string ToString() { return Number.ToString(); }
 		}
 
+		/// <summary>
+		/// Commands are read into their raw values, so the binding map is not needed here.
+		/// </summary>
 		public CommandTextReader(RubyObjectBindingMap objectBindingMap)
 		{
 		}

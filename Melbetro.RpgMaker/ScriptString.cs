@@ -38,7 +38,6 @@ namespace Melbetro.RpgMaker
 		{
 			switch (value)
 			{
-			case null: return null;
 			case ScriptString s when s.IsNull(): return null;
 			case ScriptString s:
 				var ret = new DataString(s.Bytes);
@@ -47,9 +46,7 @@ namespace Melbetro.RpgMaker
 				else if (s.Encoding != null)
 					ret.IVars.Add(new KeyValuePair<string, Data>("encoding", new DataString(System.Text.Encoding.ASCII.GetBytes(s.Encoding))));
 				return ret;
-			case long l: return new DataInt(l);
-			case bool b: return b ? DataBool.True : DataBool.False;
-			default: throw new ArgumentException($"no Marshal value for {value.GetType()}");
+			default: throw new ArgumentException($"no Marshal value for {value}");
 			}
 		}
 	}
