@@ -31,12 +31,13 @@ public static class HashedDataStore_DirectoryReader
 
 public class HashedDataStore_DirectoryWriter
 {
-	private readonly HashedDataStore store;
 	private readonly string folder;
 	
+	/// <summary>
+	/// The elements written read their contents from the store they were made with.
+	/// </summary>
 	public HashedDataStore_DirectoryWriter(HashedDataStore store, string folder)
 	{
-		this.store = store;
 		this.folder = folder;
 	}
 	
