@@ -74,6 +74,8 @@ public class ProgramTests : IDisposable
 		Edit("Maps/Map001.txt", "Welcome to the village.", "Willkommen im Dorf.");
 		Edit("Troops.txt", "Slimes appear!", "Schleime!");
 		Edit("Scripts/Script_00000000_Main.txt", "run", "run # patched");
+		Assert.Contains("File already exists: Script/Items.txt", Run(GameSelector.Program.Main, Sample.Game));
+		Assert.Contains("Heiltrank", File.ReadAllText("Script/Items.txt"));
 		File.Delete("Script/Classes.txt");
 		
 		Assert.Contains("(Can't build Classes.rvdata2)", Run(Melbetro.RpgMaker.Translator.Program.Main));
