@@ -64,10 +64,10 @@ namespace Melbetro.RpgMaker.Translator
             public override void Close()
             {
                 if (isClosed)
-                    throw new InvalidOperationException("attempted to close a closed stream");
+                    return;
                 isClosed = true;
                 // Data only reaches the store here, so a stream that is never closed leaves no
-                // trace. A second Close throws.
+                // trace. A second Close does nothing.
                 dataStore.SetData(filename, inner.ToArray());
             }
         }

@@ -1062,10 +1062,10 @@ public class Translator
 				if (line.Tokens.Count == 0)
 					continue;
 				
-				// lineNum has already been advanced, so lineNum+1 is one past the 1-based line
-				// number of the offending line.
-				if (line.Tokens.Count != 2) throw new ParseFailException(line, Exts_String.F("(in line {0} of {1}) expected Item/Weapon/Armor followed by ITEM-ID", lineNum+1, "Items.txt"));
-				if (!line.TokenAt(0).IsIdentifier() || !line.TokenAt(1).IsNumber()) throw new ParseFailException(line, Exts_String.F("(in line {0} of {1}) expected Item/Weapon/Armor followed by ITEM-ID", lineNum+1, "Items.txt"));
+				// lineNum has already been advanced, so it is the 1-based line number of the
+				// offending line.
+				if (line.Tokens.Count != 2) throw new ParseFailException(line, Exts_String.F("(in line {0} of {1}) expected Item/Weapon/Armor followed by ITEM-ID", lineNum, "Items.txt"));
+				if (!line.TokenAt(0).IsIdentifier() || !line.TokenAt(1).IsNumber()) throw new ParseFailException(line, Exts_String.F("(in line {0} of {1}) expected Item/Weapon/Armor followed by ITEM-ID", lineNum, "Items.txt"));
 				ObjectID id = new ObjectID{kind = line.TokenAt(0).Content, ID = long.Parse(line.TokenAt(1).Content)};
 				
 				var ti = new TransItem();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Melbetro.RpgMaker.Translator;
 using RpgMakerPatcher;
 using Xunit;
 
@@ -53,6 +54,20 @@ public class StoreTests : IDisposable
 		new HashedDataStore_DirectoryWriter(store, test).WriteTestTree(new HashedDataElement_Tree(store, root.Hash), patched);
 		Assert.Equal(new[] { Path.Combine("Data", "Items.rvdata2") }, Files(test));
 		Assert.Equal(newBytes, File.ReadAllBytes(Path.Combine(test, "Data", "Items.rvdata2")));
+	}
+	
+	[Fact]
+	public void SinkStreamClosedByItsWriterAndAgainKeepsItsData()
+	{
+		var store = new HashedDataStore_Directory(temp);
+		var sink = new GameFileSink_HashedDataStore(store, HashedDataStore_DirectoryReader.ReadTree(store, game).Hash);
+		using (var stream = sink.GetWriteStream(@"Data\Items.rvdata2"))
+		using (var writer = new BinaryWriter(stream))
+			writer.Write(new byte[] { 4, 8, 48 });
+		var files = new HashedDataElement_Tree(store, sink.RehashContents()).contents;
+		var archive = (HashedDataElement_Rgss3a)files.Single(x => x.Key.InvariantFilename == "game.rgss3a").Value;
+		var member = archive.Inner.contents.Single(x => x.Key.InvariantFilename == @"data\items.rvdata2");
+		Assert.Equal(new byte[] { 4, 8, 48 }, ((HashedDataElement_XorBlob)member.Value).Inner.Contents);
 	}
 }
 }
