@@ -715,8 +715,7 @@ public class Translator
 				if (!empty) transEnemies.Add(new ObjectID{kind = "Enemy", ID = t.Key}, tt);
 			}
 			
-			// The assignment discards the binding map, so this writer is built with null.
-			CommandTextWriter writer = new CommandTextWriter(objectBindingMap = null);
+			CommandTextWriter writer = new CommandTextWriter(objectBindingMap: null);
 			foreach (var tt in transEnemies)
 			{
 				writer.AddLine("{0} {1:d3}", tt.Key.kind, tt.Key.ID);
@@ -819,7 +818,7 @@ public class Translator
 				if (!a.Value.note.IsNullOrEmpty()) t.notes = a.Value.note;
 			}
 			
-			CommandTextWriter writer = new CommandTextWriter(objectBindingMap = null);
+			CommandTextWriter writer = new CommandTextWriter(objectBindingMap: null);
 			foreach (var c in transClasses)
 			{
 				writer.AddLine("{0} {1:d3}", c.Key.kind, c.Key.ID);
@@ -971,7 +970,7 @@ public class Translator
 				transItems.Add(new ObjectID{kind = "Armor", ID = a.Key}, new TransItem{name = a.Value.name, description = a.Value.description, notes = a.Value.note});
 			}
 			
-			CommandTextWriter writer = new CommandTextWriter(objectBindingMap = null);
+			CommandTextWriter writer = new CommandTextWriter(objectBindingMap: null);
 			foreach (var i in transItems)
 			{
 				// Item IDs are written without padding, unlike the d3 format used by the other
@@ -1163,7 +1162,7 @@ public class Translator
 				if (!a.Value.note.IsNullOrEmpty()) ti.notes = a.Value.note;
 			}
 			
-			CommandTextWriter writer = new CommandTextWriter(objectBindingMap = null);
+			CommandTextWriter writer = new CommandTextWriter(objectBindingMap: null);
 			foreach (var ti in transItems)
 			{
 				writer.AddLine("{0} {1:d3}", ti.Key.kind, ti.Key.ID);
@@ -1352,7 +1351,7 @@ public class Translator
 				if (ti.note.IsNull()) ti.note = a.Value.note;
 			}
 			
-			CommandTextWriter writer = new CommandTextWriter(objectBindingMap = null);
+			CommandTextWriter writer = new CommandTextWriter(objectBindingMap: null);
 			foreach (var ti in transItems)
 			{
 				writer.AddLine("{0} {1:d3}", ti.Key.kind, ti.Key.ID);
@@ -1513,7 +1512,7 @@ public class Translator
 				if (!a.Value.note.IsNullOrEmpty()) ti.notes = a.Value.note;
 			}
 			
-			CommandTextWriter writer = new CommandTextWriter(objectBindingMap = null);
+			CommandTextWriter writer = new CommandTextWriter(objectBindingMap: null);
 			foreach (var ti in transItems)
 			{
 				writer.AddLine("{0} {1:d3}", ti.Key.kind, ti.Key.ID);
