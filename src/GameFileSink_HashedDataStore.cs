@@ -106,7 +106,7 @@ namespace Melbetro.RpgMaker.Translator
                 {
                     // Reusing the existing XorBase keeps the replaced file encoded the same way as
                     // the rest of the archive.
-                    rgss3a[key] = new HashedDataElement_XorBlob(dataStore, blobElement, ((HashedDataElement_XorBlob)(rgss3a[key])).XorBase);
+                    rgss3a[key] = new HashedDataElement_XorBlob(dataStore, blobElement, ((HashedDataElement_XorBlob)rgss3a[key]).XorBase);
                     return;
                 }
             }

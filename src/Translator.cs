@@ -542,7 +542,7 @@ public class Translator
 			// The data is reduplicated to the on-disk form for writing, then deduplicated again so
 			// this object stays in its in-memory form for later use.
 			origMapData.Reduplicate();
-			DataWriter.WriteToStream(((RubyRawObjectReference)origMapData).RawObject, resultStream);
+			DataWriter.WriteToStream(origMapData.RawObject, resultStream);
 			origMapData.Deduplicate();
 		}
 		
@@ -748,9 +748,9 @@ public class Translator
 			foreach (var l in lines)
 			{
 				if (l.Value.name.HasValue)
-					origItemData[(long)l.Key].RawObject.Set("name", RpgClassLoader.ObjectToData(l.Value.name.Value));
+					origItemData[l.Key].RawObject.Set("name", RpgClassLoader.ObjectToData(l.Value.name.Value));
 				if (l.Value.notes.HasValue)
-					origItemData[(long)l.Key].RawObject.Set("note", RpgClassLoader.ObjectToData(l.Value.notes.Value));
+					origItemData[l.Key].RawObject.Set("note", RpgClassLoader.ObjectToData(l.Value.notes.Value));
 			}
 			
 			DataWriter.WriteToStream(origItemData.RawObject, resultStream);
