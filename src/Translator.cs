@@ -664,7 +664,7 @@ public class Translator
 		{
 			var ret = new Dictionary<int, TransTroop>();
 			var reader = new CommandTextReader(objectBindingMap);
-			ParseHelper.Run(lines, "Troops.txt", ParseHelper.ParseWordNumber("TROOP", ret, 0, null, (troopID, pages, troopOuter) => ParseHelper.ParseUsingHelper(reader, ret[troopID], 1, troopOuter)));
+			ParseHelper.Run(lines, "Troops.txt", ParseHelper.ParseWordNumber("TROOP", ret, 0, null, (troopID, troop, troopOuter) => ParseHelper.ParseUsingHelper(reader, ret[troopID], 1, troopOuter)));
 			return ret;
 		}
 		
@@ -742,18 +742,18 @@ public class Translator
 		
 		protected override void BuildDataFile<StreamType>(RubyObjectBindingMap objectBindingMap, List<string> textFileLines, StreamType resultStream)
 		{
-			var origItemData = Data;
+			var origEnemyData = Data;
 			var lines = ReadEnemiesTxt(objectBindingMap, textFileLines);
 			
 			foreach (var l in lines)
 			{
 				if (l.Value.name.HasValue)
-					origItemData[l.Key].RawObject.Set("name", RpgClassLoader.ObjectToData(l.Value.name.Value));
+					origEnemyData[l.Key].RawObject.Set("name", RpgClassLoader.ObjectToData(l.Value.name.Value));
 				if (l.Value.notes.HasValue)
-					origItemData[l.Key].RawObject.Set("note", RpgClassLoader.ObjectToData(l.Value.notes.Value));
+					origEnemyData[l.Key].RawObject.Set("note", RpgClassLoader.ObjectToData(l.Value.notes.Value));
 			}
 			
-			DataWriter.WriteToStream(origItemData.RawObject, resultStream);
+			DataWriter.WriteToStream(origEnemyData.RawObject, resultStream);
 		}
 		
 		private static Dictionary<int, TransEnemy> ReadEnemiesTxt(RubyObjectBindingMap objectBindingMap, List<string> rawLines)
@@ -761,7 +761,7 @@ public class Translator
 			var ret = new Dictionary<int, TransEnemy>();
 			
 			var reader = new CommandTextReader(objectBindingMap);
-			ParseHelper.Run(rawLines, "Enemies.txt", ParseHelper.ParseWordNumber("Enemy", ret, 0, null, (enemyID, pages, enemyOuter) => ParseHelper.ParseUsingHelper(reader, ret[enemyID], 1, enemyOuter)));
+			ParseHelper.Run(rawLines, "Enemies.txt", ParseHelper.ParseWordNumber("Enemy", ret, 0, null, (enemyID, enemy, enemyOuter) => ParseHelper.ParseUsingHelper(reader, ret[enemyID], 1, enemyOuter)));
 			
 			return ret;
 		}
@@ -1144,7 +1144,7 @@ public class Translator
 		{
 			var x = Data;
 			
-			var transItems = new Dictionary<ObjectID, TransState>();
+			var transStates = new Dictionary<ObjectID, TransState>();
 			foreach (KeyValuePair<long, State> a in x.EnumerateWithIndex())
 			{
 				if (a.Value == null) continue;
@@ -1153,7 +1153,7 @@ public class Translator
 				// A state without a name is left out entirely, including its messages.
 				if (a.Value.name.IsNullOrEmpty()) continue;
 				
-				TransState ti = transItems.GetOrAddNew(new ObjectID{kind = "State", ID = a.Key});
+				TransState ti = transStates.GetOrAddNew(new ObjectID{kind = "State", ID = a.Key});
 				if (!a.Value.name.IsNullOrEmpty()) ti.name = a.Value.name;
 				if (!a.Value.message1.IsNullOrEmpty()) ti.message1 = a.Value.message1;
 				if (!a.Value.message2.IsNullOrEmpty()) ti.message2 = a.Value.message2;
@@ -1163,7 +1163,7 @@ public class Translator
 			}
 			
 			CommandTextWriter writer = new CommandTextWriter(objectBindingMap: null);
-			foreach (var ti in transItems)
+			foreach (var ti in transStates)
 			{
 				writer.AddLine("{0} {1:d3}", ti.Key.kind, ti.Key.ID);
 				writer.WithIndent(delegate() {
@@ -1332,7 +1332,7 @@ public class Translator
 		{
 			var x = Data;
 			
-			var transItems = new Dictionary<ObjectID, TransSkill>();
+			var transSkills = new Dictionary<ObjectID, TransSkill>();
 			foreach (KeyValuePair<long, Skill> a in x.EnumerateWithIndex())
 			{
 				if (a.Value == null) continue;
@@ -1343,7 +1343,7 @@ public class Translator
 				// text.
 				if (a.Value.name.IsNullOrEmpty()) continue;
 				
-				TransSkill ti = transItems.GetOrAddNew(new ObjectID{kind = "Skill", ID = a.Key});
+				TransSkill ti = transSkills.GetOrAddNew(new ObjectID{kind = "Skill", ID = a.Key});
 				if (ti.name.IsNull()) ti.name = a.Value.name;
 				if (ti.description.IsNull()) ti.description = a.Value.description;
 				if (ti.message1.IsNull()) ti.message1 = a.Value.message1;
@@ -1352,7 +1352,7 @@ public class Translator
 			}
 			
 			CommandTextWriter writer = new CommandTextWriter(objectBindingMap: null);
-			foreach (var ti in transItems)
+			foreach (var ti in transSkills)
 			{
 				writer.AddLine("{0} {1:d3}", ti.Key.kind, ti.Key.ID);
 				writer.WithIndent(delegate() {
@@ -1497,7 +1497,7 @@ public class Translator
 		{
 			var x = Data;
 			
-			var transItems = new Dictionary<ObjectID, TransActor>();
+			var transActors = new Dictionary<ObjectID, TransActor>();
 			foreach (KeyValuePair<long, Actor> a in x.EnumerateWithIndex())
 			{
 				if (a.Value == null) continue;
@@ -1505,7 +1505,7 @@ public class Translator
 				
 				if (a.Value.name.IsNullOrEmpty()) continue;
 				
-				TransActor ti = transItems.GetOrAddNew(new ObjectID{kind = "Actor", ID = a.Key});
+				TransActor ti = transActors.GetOrAddNew(new ObjectID{kind = "Actor", ID = a.Key});
 				if (!a.Value.name.IsNullOrEmpty()) ti.name = a.Value.name;
 				if (!a.Value.nickname.IsNullOrEmpty()) ti.nickname = a.Value.nickname;
 				if (!a.Value.description.IsNullOrEmpty()) ti.description = a.Value.description;
@@ -1513,7 +1513,7 @@ public class Translator
 			}
 			
 			CommandTextWriter writer = new CommandTextWriter(objectBindingMap: null);
-			foreach (var ti in transItems)
+			foreach (var ti in transActors)
 			{
 				writer.AddLine("{0} {1:d3}", ti.Key.kind, ti.Key.ID);
 				writer.WithIndent(delegate() {
@@ -1855,8 +1855,8 @@ public class Translator
 			scriptFiles = new Dictionary<string, TransScript>();
 			foreach (var script in scripts.EnumerateWithIndex())
 			{
-				TransScript script2 = new TransScript(script.Key, script.Value);
-				scriptFiles.Add(script2.ScriptFilename, script2);
+				TransScript transScript = new TransScript(script.Key, script.Value);
+				scriptFiles.Add(transScript.ScriptFilename, transScript);
 			}
 		}
 		
