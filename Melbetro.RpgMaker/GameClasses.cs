@@ -144,9 +144,9 @@ namespace Melbetro.RpgMaker
 	/// </summary>
 	public class EventCommandList : RubyRawObjectReference
 	{
-		public RubyArrayBinder<EventCommandBase> commands2 { get { return Map.Get<RubyArrayBinder<EventCommandBase>>(RawObject); } }
+		public RubyArrayBinder<EventCommandBase> commands { get { return Map.Get<RubyArrayBinder<EventCommandBase>>(RawObject); } }
 
-		public IEnumerable<EventCommandBase> AllCommands() { return commands2; }
+		public IEnumerable<EventCommandBase> AllCommands() { return commands; }
 
 		/// <summary>
 		/// Drops the 505 lines after each Set Move Route (205): they repeat the route's own move
@@ -154,7 +154,7 @@ namespace Melbetro.RpgMaker
 		/// </summary>
 		public void Deduplicate()
 		{
-			var list = commands2.RawObject.Properties;
+			var list = commands.RawObject.Properties;
 			for (int i = 0; i < list.Count; i++)
 				if (Code(list[i]) == 205)
 					while (i + 1 < list.Count && Code(list[i + 1]) == 505)
@@ -167,7 +167,7 @@ namespace Melbetro.RpgMaker
 		/// </summary>
 		public void Reduplicate()
 		{
-			var list = commands2.RawObject.Properties;
+			var list = commands.RawObject.Properties;
 			for (int i = 0; i < list.Count; i++)
 			{
 				if (Code(list[i]) != 205) continue;

@@ -533,9 +533,9 @@ public class Translator
 					// The page's command list is cleared and refilled from the text. Each page in
 					// the data needs a matching EVENT/PAGE block, or the lookup throws
 					// KeyNotFoundException.
-					e.pages[i].list.commands2.RawObject.Properties.Clear();
+					e.pages[i].list.commands.RawObject.Properties.Clear();
 					foreach (DataObject command in lines.events[(int)e.id][i+1])
-						e.pages[i].list.commands2.RawObject.Append(command);
+						e.pages[i].list.commands.RawObject.Append(command);
 				}
 			}
 			
@@ -649,9 +649,9 @@ public class Translator
 				
 				for (int i=0; i < t.pages.Count; i++)
 				{
-					t.pages[i].list.commands2.RawObject.Properties.Clear();
+					t.pages[i].list.commands.RawObject.Properties.Clear();
 					foreach (DataObject command in tl.pages[i])
-						t.pages[i].list.commands2.RawObject.Append(command);
+						t.pages[i].list.commands.RawObject.Append(command);
 				}
 			}
 			
@@ -1955,11 +1955,11 @@ public class Translator
 				{
 					var newEvent = ParseCommonEventsFileLines(objectBindingMap, lines.Lines());
 					
-					e.list.commands2.RawObject.Properties.Clear();
+					e.list.commands.RawObject.Properties.Clear();
 					if (newEvent.name != null)
 						e.RawObject.Set("name", RpgClassLoader.ObjectToData(new ScriptString("UTF-8", Encoding.UTF8.GetBytes(newEvent.name))));
 					foreach (DataObject commandData in newEvent.commands)
-						e.list.commands2.RawObject.Append(commandData);
+						e.list.commands.RawObject.Append(commandData);
 				}
 			}
 			

@@ -39,8 +39,8 @@ public class CommandTextTests
 				});
 				var commands = new List<DataObject>();
 				ParseHelper.Run(writer.lines, name, ParseHelper.ParseEventCommand(new CommandTextReader(map), 1, commands, null));
-				list.commands2.RawObject.Properties.Clear();
-				commands.ForEach(list.commands2.RawObject.Append);
+				list.commands.RawObject.Properties.Clear();
+				commands.ForEach(list.commands.RawObject.Append);
 				list.Reduplicate();
 			}
 			Assert.True(original.SequenceEqual(Sample.Write(data)), name);
